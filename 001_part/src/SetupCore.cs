@@ -148,7 +148,7 @@ public static class SetupCore
   if(!String.Equals(here,uninstaller,StringComparison.OrdinalIgnoreCase))File.Copy(here,uninstaller,true);
   string manifest=Path.Combine(Folder,"com.example.zvocni_podnapisi.json");
   // Payload[0] is the executable the browser starts.
-  var manifestData=new{name=Host,description="Zvočni podnapisi – lokalna povezava z JAWS in NVDA",path=Path.Combine(Folder,Payload[0]),type="stdio",allowed_origins=new[]{ReleaseConfig.Origin}};
+  var manifestData=new{name=Host,description="Zvočni podnapisi – lokalna povezava z JAWS in NVDA",path=Path.Combine(Folder,Payload[0]),type="stdio",allowed_origins=new[]{SubtitleBridge.Origin}};
   File.WriteAllText(manifest,Json.Serialize(manifestData),Utf8);
   using(var baseKey=RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,RegistryView.Registry64))
   {
