@@ -22,8 +22,9 @@ static uint32_t next_char(const char **p, const char *end)
 }
 
 typedef struct { char *text; size_t size; } Text;
-/* Where a key stands in its section, and where a new key of that section goes. */
-typedef struct { long key_start, key_end, insert; const char *value, *value_end; } Spot;
+/* Where a key's line stands in its section (its text up to key_end, its line break up to key_next),
+   and where a new key of that section goes. */
+typedef struct { long key_start, key_end, key_next, insert; const char *value, *value_end; } Spot;
 
 static int load(const char *path, Text *t)
 {
@@ -65,7 +66,7 @@ static int same_name(const char *a, const char *a_end, const char *name)
 /* Finds the first section named section and the first line in it whose name is key. */
 static Spot find(const Text *t, const char *section, const char *key)
 {
-    Spot s = { -1, -1, -1, NULL, NULL };
+    Spot s = { -1, -1, -1, -1, NULL, NULL };
     const char *text = t->text, *end = text + t->size, *line = text;
     int inside = 0;
     if (t->size >= 3 && memcmp(text, "\xEF\xBB\xBF", 3) == 0) line += 3;
@@ -87,7 +88,7 @@ static Spot find(const Text *t, const char *section, const char *key)
             if (eq && s.key_start < 0) {
                 trim(&a, &k_end);
                 if (same_name(a, k_end, key)) {
-                    s.key_start = line - text; s.key_end = b - text;
+                    s.key_start = line - text; s.key_end = b - text; s.key_next = next - text;
                     s.value = eq + 1; s.value_end = b;
                     trim(&s.value, &s.value_end);
                 }
@@ -105,7 +106,7 @@ uint32_t GetPrivateProfileStringW(const uint16_t *section, const uint16_t *key, 
     if (!buffer || size == 0) return 0;
     char *path = file ? to_utf8(file) : NULL, *s = section ? to_utf8(section) : NULL, *k = key ? to_utf8(key) : NULL;
     Text t = { NULL, 0 };
-    Spot spot = { -1, -1, -1, NULL, NULL };
+    Spot spot = { -1, -1, -1, -1, NULL, NULL };
     if (path && s && k && load(path, &t)) spot = find(&t, s, k);
     if (spot.value) {
         for (const char *p = spot.value; p < spot.value_end && count + 1 < size;) {
@@ -150,8 +151,7 @@ int WritePrivateProfileStringW(const uint16_t *section, const uint16_t *key, con
         ok = 1;
         if (spot.key_start < 0) goto done;
         /* The key's whole line goes, with its line break. */
-        const char *stop = memchr(t.text + spot.key_end, '\n', t.size - (size_t)spot.key_end);
-        at = spot.key_start; resume = stop ? stop + 1 - t.text : (long)t.size;
+        at = spot.key_start; resume = spot.key_next;
         line[0] = 0;
     } else if (spot.key_start >= 0) {
         at = spot.key_start; resume = spot.key_end;
