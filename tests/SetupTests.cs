@@ -129,6 +129,16 @@ public class SetupTests
         Assert.Single(Directory.GetFiles(Path.Combine(SetupCore.Folder, "Varnostne-kopije", "2025")));
         Assert.All(RateKeys(), k => Assert.NotNull(SetupCore.ReadIni(file, Aliases, k)));
 
+        // A folder in the bridge's place is denied deletion, as the running bridge is on Windows:
+        // the rest is removed, the problem reported and the Apps entry kept for a rerun.
+        string bridge = Path.Combine(SetupCore.Folder, SetupCore.Payload[0]);
+        File.Delete(bridge);
+        Directory.CreateDirectory(bridge);
+        Assert.Contains("Datoteka je še v uporabi: " + SetupCore.Payload[0], SetupCore.Uninstall());
+        Assert.False(File.Exists(manifest));
+        using (var user = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
+        using (var key = user.OpenSubKey(SetupCore.UninstallKey)) Assert.NotNull(key);
+        Directory.Delete(bridge);
         Assert.StartsWith("Povezava s Chromom in dodane glasovne različice so odstranjene.", SetupCore.Uninstall());
         Assert.All(RateKeys(), k => Assert.Null(SetupCore.ReadIni(file, Aliases, k)));
         Assert.Equal("*|0|5%", SetupCore.ReadIni(file, Aliases, "Moj"));

@@ -193,7 +193,7 @@ public static class SetupCore
   foreach(var name in Payload.Concat(new[]{"com.example.zvocni_podnapisi.json"}))
   {
    try{File.Delete(Path.Combine(Folder,name));}
-   catch(IOException){problems.Add("Datoteka je še v uporabi: "+name+". Zapri Chrome in ponovno zaženi odstranitev.");}
+   catch(Exception ex)when(ex is IOException||ex is UnauthorizedAccessException){problems.Add("Datoteka je še v uporabi: "+name+". Zapri Chrome in ponovno zaženi odstranitev.");}
   }
   // The Apps entry stays until everything succeeds, so uninstall can be started again from there.
   if(problems.Count==0){using(var baseKey=RegistryKey.OpenBaseKey(RegistryHive.CurrentUser,RegistryView.Registry64))baseKey.DeleteSubKeyTree(UninstallKey,false);}
