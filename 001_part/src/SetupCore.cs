@@ -82,10 +82,10 @@ public static class SetupCore
   // earlier backup.
   Directory.CreateDirectory(backupDir);string backup=Path.Combine(backupDir,Guid.NewGuid().ToString("N")+"-"+Path.GetFileName(file));File.Copy(file,backup,false);
   // Sixteen rates per language, 50 to 200 in steps of 10.
-  foreach(var lang in languages)for(int d=50;d<=200;d+=10)
+  foreach(var lang in languages)for(int rate=50;rate<=200;rate+=10)
   {
-   // For example, d=50 gives "*|0|-50%", d=100 gives "*|0|0%" and d=200 gives "*|0|100%".
-   string section=lang+"-Voice Aliases",key=AliasPrefix+d,value="*|0|"+(d-100)+"%";
+   // For example, rate=50 gives "*|0|-50%", rate=100 gives "*|0|0%" and rate=200 gives "*|0|100%".
+   string section=lang+"-Voice Aliases",key=AliasPrefix+rate,value="*|0|"+(rate-100)+"%";
    string current=ReadIni(file,section,key);
    // A matching existing key is skipped, so reinstalling is harmless. A differing key throws
    // before being recorded, so uninstall never touches the user's own value. That also stops the
