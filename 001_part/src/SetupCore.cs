@@ -43,8 +43,7 @@ public static class SetupCore
    // Created once on first need and reused. GetTypeFromProgID with true throws when JAWS is not
    // registered.
    if(jaws==null)jaws=Activator.CreateInstance(Type.GetTypeFromProgID("FreedomSci.JawsApi",true));
-   object o=jaws.GetType().InvokeMember("RunFunction",System.Reflection.BindingFlags.InvokeMethod,null,jaws,new object[]{JawsIniCall(file,section,key,value)});
-   if(!Convert.ToBoolean(o))throw new IOException("JAWS ni sprejel glasovne različice.");
+   if(!Convert.ToBoolean(jaws.GetType().InvokeMember("RunFunction",BindingFlags.InvokeMethod,null,jaws,new object[]{JawsIniCall(file,section,key,value)})))throw new IOException("JAWS ni sprejel glasovne različice.");
   }
   // Reads the value back on both paths. For a deletion, success means ReadIni now returns null.
   if(ReadIni(file,section,key)!=value)throw new IOException("Zapisa glasovne različice ni bilo mogoče potrditi.");
