@@ -116,16 +116,16 @@ public static class SubtitleBridge
     public static Dictionary<string, object> Handle(Dictionary<string, object> message)
     {
         object actionValue; string action = message.TryGetValue("action", out actionValue) ? actionValue as string : null;
-        bool nvda = NvdaRunning(), jaws = JawsRunning();
-        if (action == "probe") return new Dictionary<string, object> { { "ok", true }, { "version", "0.4.2" }, { "jaws", jaws }, { "nvda", nvda } };
+        bool nvdaRunning = NvdaRunning(), jawsRunning = JawsRunning();
+        if (action == "probe") return new Dictionary<string, object> { { "ok", true }, { "version", "0.4.2" }, { "jaws", jawsRunning }, { "nvda", nvdaRunning } };
         // Checked before stop as well, so on a locked screen even stop returns an error.
         if (!OnNormalDesktop()) throw new InvalidOperationException("Branje na zaklenjenem ali zaščitenem zaslonu je ustavljeno.");
         if (action == "stop")
         {
             // Only the reader that spoke last is cancelled; lastReader is cleared even if it is no
             // longer running.
-            if (lastReader == "nvda" && nvda) nvdaController_cancelSpeech();
-            if (lastReader == "jaws" && jaws) JawsCall("StopSpeech");
+            if (lastReader == "nvda" && nvdaRunning) nvdaController_cancelSpeech();
+            if (lastReader == "jaws" && jawsRunning) JawsCall("StopSpeech");
             lastReader = null;
             return new Dictionary<string, object> { { "ok", true } };
         }
@@ -134,10 +134,10 @@ public static class SubtitleBridge
         message.TryGetValue("rate", out rateValue); message.TryGetValue("text", out textValue); message.TryGetValue("reader", out readerValue);
         int rate = ValidateRate(rateValue); string text = CleanText(textValue as string); string reader = readerValue as string;
         // Prefers NVDA. Otherwise it picks JAWS, which fails below if JAWS is not running either.
-        if (reader == "auto") reader = nvda ? "nvda" : "jaws";
+        if (reader == "auto") reader = nvdaRunning ? "nvda" : "jaws";
         if (reader == "nvda")
         {
-            if (!nvda) throw new InvalidOperationException("NVDA ni zagnan.");
+            if (!nvdaRunning) throw new InvalidOperationException("NVDA ni zagnan.");
             // Cancels first so the new subtitle replaces any speech still queued.
             nvdaController_cancelSpeech();
             int status = nvdaController_speakSsml(NvdaMarkup(text, rate), -1, 0, true);
@@ -145,7 +145,7 @@ public static class SubtitleBridge
         }
         else if (reader == "jaws")
         {
-            if (!jaws) throw new InvalidOperationException("JAWS ni zagnan.");
+            if (!jawsRunning) throw new InvalidOperationException("JAWS ni zagnan.");
             JawsCall("StopSpeech");
             if (!Convert.ToBoolean(JawsCall("RunFunction", JawsFunction(text, rate)))) throw new InvalidOperationException("JAWS ni sprejel podnapisa.");
         }
